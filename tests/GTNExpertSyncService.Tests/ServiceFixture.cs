@@ -23,8 +23,6 @@ namespace GTNExpertSyncService.Tests
         {
             string file = Path.Combine(Path.GetTempPath(), "gtnexpert-tests.db");
             File.Delete(file);
-            if (Directory.Exists(Path.Combine(ServiceFolder, "FILES")))
-                Directory.Delete(Path.Combine(ServiceFolder, "FILES"), true);
             string standIn = Directory.GetFiles(Path.Combine(Root, "stubs/SqlServer/bin"), "SqlServer.dll", SearchOption.AllDirectories)[0];
             database = Start("dotnet", $"\"{standIn}\" {new SqlConnectionStringBuilder(ConnectionString).DataSource.Split(',')[1]} \"{file}\"");
             service = Start("mono", $"\"{Path.Combine(ServiceFolder, "bin/GTNExpertSyncService.exe")}\"");

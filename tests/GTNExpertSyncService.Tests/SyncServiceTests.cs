@@ -295,6 +295,7 @@ namespace GTNExpertSyncService.Tests
             string folder = Path.Combine(ServiceFixture.ServiceFolder, "FILES/IN/1001");
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "old.txt"), "old");
+            File.Delete(Path.Combine(folder, "new.bin"));
             var bytes = new byte[Chunk + 1000];
             new Random(1001).NextBytes(bytes);
             var client = Connect();
@@ -308,11 +309,14 @@ namespace GTNExpertSyncService.Tests
         [Fact]
         public void Files_folders_are_made_when_missing()
         {
+            string outFolder = Path.Combine(ServiceFixture.ServiceFolder, "FILES/OUT/1101"), inFolder = Path.Combine(ServiceFixture.ServiceFolder, "FILES/IN/1101");
+            foreach (string folder in new[] { outFolder, inFolder }.Where(Directory.Exists))
+                Directory.Delete(folder, true);
             var client = Connect();
             Assert.StartsWith("###", Assert.Single(client.GetFileNames("1101", 1101)));
             Assert.StartsWith("###", Assert.Single(client.CheckFiles(new List<string> { "a.txt" }, "1101", 1101)));
-            Assert.True(Directory.Exists(Path.Combine(ServiceFixture.ServiceFolder, "FILES/OUT/1101")));
-            Assert.True(Directory.Exists(Path.Combine(ServiceFixture.ServiceFolder, "FILES/IN/1101")));
+            Assert.True(Directory.Exists(outFolder));
+            Assert.True(Directory.Exists(inFolder));
         }
     }
 }
