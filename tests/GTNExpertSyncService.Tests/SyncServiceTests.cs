@@ -20,6 +20,7 @@ namespace GTNExpertSyncService.Tests
     {
         private const string Options = "[dbo].[RegionOptionSet]", Deletions = "[dbo].[LogDeleteSet]";
         private const int Chunk = 524288;
+        private static readonly DateTime DeleteDate = new DateTime(2026, 12, 11, 10, 30, 15, 250);
 
         private static readonly NetTcpBinding Binding = new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = 2 * Chunk, ReaderQuotas = { MaxArrayLength = 2 * Chunk } };
         private ICommunicationObject session;
@@ -77,7 +78,7 @@ namespace GTNExpertSyncService.Tests
             table.Columns.Add("UpdateTimestamp", typeof(byte[]));
             table.Columns.Add("ReplicateTimestamp", typeof(byte[]));
             foreach (var row in rows)
-                table.Rows.Add(row[0], row[1], row[2], row[3], DateTime.Now, Version((long)row[4]), null);
+                table.Rows.Add(row[0], row[1], row[2], row[3], DeleteDate, Version((long)row[4]), null);
             return table;
         }
 
@@ -225,7 +226,7 @@ namespace GTNExpertSyncService.Tests
             var result = Assert.Single(Upload(Connect(), Deletions, 701, DeletionRows(new object[] { 701L, Options, 701L, 701L, 2L })));
             Assert.Equal(ServerResultConsts.Success, result.Result);
             Assert.Empty(Query("SELECT Id FROM dbo.RegionOptionSet WHERE Id = 701"));
-            Assert.Equal(new[] { new object[] { 701L, 701L } }, Query("SELECT RecordDeletedId, Inspectorate_Id FROM dbo.LogDeleteSet WHERE Id = 701"));
+            Assert.Equal(new[] { new object[] { 701L, 701L, DeleteDate } }, Query("SELECT RecordDeletedId, Inspectorate_Id, DeleteDate FROM dbo.LogDeleteSet WHERE Id = 701"));
         }
 
         [Fact]

@@ -116,6 +116,8 @@ namespace GTNExpertSyncService
                 using (var cn = new System.Data.SqlClient.SqlConnection(System.Configuration.ConfigurationManager.ConnectionStrings["GTNExpertConnectionString"].ConnectionString))
                 {
                     cn.Open();
+                    if (!Consts.TableNames.ContainsKey(tableName))
+                        throw new ArgumentException("Недопустимое имя таблицы: " + tableName);
                     var functionName = String.Format("SELECT * FROM [dbo].fnReplication{0}Data(1,@p1)", tableName.Substring(7, tableName.Length - 8));
                     System.Data.SqlClient.SqlCommand com = new System.Data.SqlClient.SqlCommand(String.Format(@"SELECT CAST(MAX(ReplicateTimestamp) AS bigint) FROM (SELECT * FROM ({0}) t) tt", functionName), cn);
                     com.Parameters.AddWithValue("p1", inspectorate_Id);
@@ -170,6 +172,8 @@ namespace GTNExpertSyncService
                     StringBuilder f3 = new StringBuilder();
                     foreach (DataColumn dc in dt.Columns)
                     {
+                        if (!Regex.IsMatch(dc.ColumnName, @"^\w+$"))
+                            throw new ArgumentException("Недопустимое имя столбца: " + dc.ColumnName);
                         if (dc.ColumnName != "UpdateTimestamp")
                         {
                             if (dc.ColumnName != "ReplicateTimestamp")
@@ -195,6 +199,8 @@ namespace GTNExpertSyncService
                     using (var cn = new System.Data.SqlClient.SqlConnection(System.Configuration.ConfigurationManager.ConnectionStrings["GTNExpertConnectionString"].ConnectionString))
                     {
                         cn.Open();
+                        if (!Consts.TableNames.ContainsKey(tableName))
+                            throw new ArgumentException("Недопустимое имя таблицы: " + tableName);
                         var appliedContext = new System.Data.SqlClient.SqlCommand(String.Format(@"SELECT TOP(1) Id FROM {0} WHERE Id = @Id AND ReplicateTimestamp = @UpdateTimestamp", tableName), cn);
 
                         var com = new System.Data.SqlClient.SqlCommand(String.Format(Consts.GetRegionMergeInsertCommand(cn, tableName), tableName, f3.ToString(), sb.ToString(), f1.ToString(), f2.ToString(), tableName.Substring(7, tableName.Length - 8), 1, inspectorate_Id), cn);
@@ -228,7 +234,8 @@ namespace GTNExpertSyncService
 
                                             if (dr[dc].GetType() == typeof(System.DateTime))
                                             {
-                                                isDateTime = DateTime.TryParse(dr[dc].ToString(), out working);
+                                                working = (DateTime)dr[dc];
+                                                isDateTime = true;
                                             }
                                             else working = default(DateTime);
 
@@ -491,6 +498,7 @@ namespace GTNExpertSyncService
             List<String> sa = new List<String>();
             try
             {
+                InspectorateCode = Path.GetFileName(InspectorateCode);
                 if (!Directory.Exists(folder + @"\OUT\" + InspectorateCode))
                 {
                     Directory.CreateDirectory(folder + @"\OUT\" + InspectorateCode);
@@ -518,7 +526,7 @@ namespace GTNExpertSyncService
         {
             try
             {
-                FileStream fs = new FileStream(folder + @"\OUT\" + InspectorateCode + "\\" + fileName, FileMode.Open, FileAccess.Read);
+                FileStream fs = new FileStream(folder + @"\OUT\" + Path.GetFileName(InspectorateCode) + "\\" + Path.GetFileName(fileName), FileMode.Open, FileAccess.Read);
                 Byte[] b = new byte[fs.Length];
                 fs.Read(b, 0, b.Length);
                 _downloadFileStream = new MemoryStream(b);
@@ -562,7 +570,7 @@ namespace GTNExpertSyncService
         {
             try
             {
-                File.Delete(folder + @"\OUT\" + InspectorateCode + "\\" + fileName);
+                File.Delete(folder + @"\OUT\" + Path.GetFileName(InspectorateCode) + "\\" + Path.GetFileName(fileName));
                 return true;
             }
             catch (Exception ex)
@@ -580,6 +588,7 @@ namespace GTNExpertSyncService
             List<String> sa = new List<String>();
             try
             {
+                InspectorateCode = Path.GetFileName(InspectorateCode);
                 if (!Directory.Exists(folder + @"\IN\" + InspectorateCode))
                 {
                     Directory.CreateDirectory(folder + @"\IN\" + InspectorateCode);
@@ -588,7 +597,7 @@ namespace GTNExpertSyncService
                 }
                 foreach (string str in startList)
                 {
-                    if (!File.Exists(folder + @"\IN\" + InspectorateCode + "\\" + str))
+                    if (!File.Exists(folder + @"\IN\" + InspectorateCode + "\\" + Path.GetFileName(str)))
                     {
                         sa.Add(str);
                     }
@@ -619,7 +628,7 @@ namespace GTNExpertSyncService
         {
             try
             {
-                using (FileStream f = new FileStream(Path.Combine(folder + @"\IN\" + InspectorateCode, filename), FileMode.Create, FileAccess.Write, FileShare.None))
+                using (FileStream f = new FileStream(Path.Combine(folder + @"\IN\" + Path.GetFileName(InspectorateCode), Path.GetFileName(filename)), FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     f.Write(_uploadFileStream.ToArray(), 0, _uploadFileStream.ToArray().Length);
                     f.Close();
