@@ -151,7 +151,7 @@ namespace GTNExpertSyncService
         {
             long lid = 0;
             var serverResults = new List<ServerResult>();
-            var result = new ServerResult((ServerResultConsts)0, null, 0);
+            var result = new ServerResult(ServerResultConsts.Success, null, 0);
             int errorCount = 0;
             try
             {
@@ -303,15 +303,15 @@ namespace GTNExpertSyncService
                                 if (ex is SqlException && (ex as SqlException).Number == 2627)
                                 {
                                     WriteLog("Ошибка дублирования ID записи. ID=" + lid.ToString() + ". Таблица: " + Consts.TableNames[tableName] + "(" + tableName + "). " + ex.GetFullMessage() + (curId != -1 ? " Id=" + curId.ToString() : ""), SynchronizationLogTypeConsts.ErrorActionUpload, inspectorate_Id);
-                                    var item = new ServerResult((ServerResultConsts)1, lid, 1);
-                                    item.Result = (ServerResultConsts)1;
+                                    var item = new ServerResult(ServerResultConsts.DuplicateRecord, lid, 1);
+                                    item.Result = ServerResultConsts.DuplicateRecord;
                                     item.Value = lid;
                                     serverResults.Add(item);
                                 }
                                 else
                                 {
-                                    var item = new ServerResult((ServerResultConsts)2, lid, 1);
-                                    item.Result = (ServerResultConsts)2;
+                                    var item = new ServerResult(ServerResultConsts.RecordError, lid, 1);
+                                    item.Result = ServerResultConsts.RecordError;
                                     item.Value = ex.Message + (curId != -1 ? " Id=" + curId.ToString() : "");
                                     serverResults.Add(item);
                                 }
@@ -331,14 +331,14 @@ namespace GTNExpertSyncService
                 else
                     WriteLog("Данные из таблицы " + Consts.TableNames[tableName] + " успешно загружены. Количество загруженных записей: 0", SynchronizationLogTypeConsts.ActionUpload, inspectorate_Id);
 
-                result.Result = (ServerResultConsts)0;
+                result.Result = ServerResultConsts.Success;
                 result.Value = null;
                 serverResults.Add(result);
                 return serverResults;
             }
             catch (Exception ex)
             {
-                result.Result = (ServerResultConsts)3;
+                result.Result = ServerResultConsts.PackageError;
                 result.Value = ex.Message;
                 serverResults.Add(result);
                 return serverResults;
