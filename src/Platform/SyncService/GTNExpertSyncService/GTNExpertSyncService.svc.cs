@@ -201,7 +201,7 @@ namespace GTNExpertSyncService
                         cn.Open();
                         if (!Consts.TableNames.ContainsKey(tableName))
                             throw new ArgumentException("Недопустимое имя таблицы: " + tableName);
-                        var appliedContext = new System.Data.SqlClient.SqlCommand(String.Format(@"SELECT TOP(1) Id FROM {0} WHERE Id = @Id AND ReplicateTimestamp = @UpdateTimestamp", tableName), cn);
+                        var existCommand = new System.Data.SqlClient.SqlCommand(String.Format(@"SELECT TOP(1) Id FROM {0} WHERE Id = @Id AND ReplicateTimestamp = @UpdateTimestamp", tableName), cn);
 
                         var com = new System.Data.SqlClient.SqlCommand(String.Format(Consts.GetRegionMergeInsertCommand(cn, tableName), tableName, f3.ToString(), sb.ToString(), f1.ToString(), f2.ToString(), tableName.Substring(7, tableName.Length - 8), 1, inspectorate_Id), cn);
                         result.NumberRecords = dt.Rows.Count;
@@ -213,10 +213,10 @@ namespace GTNExpertSyncService
                                 long? exist;
                                 if (optimize)
                                 {
-                                    appliedContext.Parameters.Clear();
-                                    appliedContext.Parameters.AddWithValue("Id", dr["Id"]);
-                                    appliedContext.Parameters.AddWithValue("UpdateTimestamp", dr["UpdateTimestamp"]);
-                                    exist = (long?)appliedContext.ExecuteScalar();
+                                    existCommand.Parameters.Clear();
+                                    existCommand.Parameters.AddWithValue("Id", dr["Id"]);
+                                    existCommand.Parameters.AddWithValue("UpdateTimestamp", dr["UpdateTimestamp"]);
+                                    exist = (long?)existCommand.ExecuteScalar();
                                 }
                                 else exist = null;
                                 if (!exist.HasValue)
