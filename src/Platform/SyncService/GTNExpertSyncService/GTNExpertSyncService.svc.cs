@@ -72,9 +72,7 @@ namespace GTNExpertSyncService
                     var logTime = new System.Data.SqlClient.SqlCommand(String.Format(@"Select Max(RecordDate) From dbo.SynchronizationLogSet"), cn).ExecuteScalar();
                     if (logTime != DBNull.Value)
                     {
-                        DateTime logTime1 = (DateTime)logTime;
-
-                        if (logTime1.AddMinutes(5) > DateTime.Now)
+                        if (((DateTime)logTime).AddMinutes(5) > DateTime.Now)
                         {
                             return "Уже проводится обмен данными с другим районом. Пожалуйста подождите.";
                         }
@@ -245,8 +243,7 @@ namespace GTNExpertSyncService
                                             }
                                             else
                                             {
-                                                SqlParameter p = null;
-                                                p = new SqlParameter(dc.ColumnName, SqlDbType.DateTime2);
+                                                SqlParameter p = new SqlParameter(dc.ColumnName, SqlDbType.DateTime2);
                                                 p.Value = working;
                                                 com.Parameters.Add(p);
                                             }
