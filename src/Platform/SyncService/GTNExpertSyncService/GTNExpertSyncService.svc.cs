@@ -164,10 +164,10 @@ namespace GTNExpertSyncService
                     ds.ReadXml(xmlTxtReader, XmlReadMode.ReadSchema);
 
                     DataTable dt = ds.Tables[0];
-                    StringBuilder sb = new StringBuilder();
-                    StringBuilder f1 = new StringBuilder();
-                    StringBuilder f2 = new StringBuilder();
-                    StringBuilder f3 = new StringBuilder();
+                    StringBuilder updateFields = new StringBuilder();
+                    StringBuilder insertFields = new StringBuilder();
+                    StringBuilder insertValues = new StringBuilder();
+                    StringBuilder sourceFields = new StringBuilder();
                     foreach (DataColumn dc in dt.Columns)
                     {
                         if (!Regex.IsMatch(dc.ColumnName, @"^\w+$"))
@@ -176,23 +176,23 @@ namespace GTNExpertSyncService
                         {
                             if (dc.ColumnName != "ReplicateTimestamp")
                             {
-                                f3.Append(String.Format("@{0} AS {0},", dc.ColumnName));
+                                sourceFields.Append(String.Format("@{0} AS {0},", dc.ColumnName));
                             }
                             if (dc.ColumnName != "InspectorateId")
                             {
                                 if (dc.ColumnName != "Id")
                                 {
-                                    sb.Append(String.Format("o.{0} = n.{0},", dc.ColumnName));
+                                    updateFields.Append(String.Format("o.{0} = n.{0},", dc.ColumnName));
                                 }
-                                f1.Append(String.Format("{0},", dc.ColumnName));
-                                f2.Append(String.Format("n.{0},", dc.ColumnName));
+                                insertFields.Append(String.Format("{0},", dc.ColumnName));
+                                insertValues.Append(String.Format("n.{0},", dc.ColumnName));
                             }
                         }
                     }
-                    f3.Append("@UpdateTimestamp AS ReplicateTimestamp");
-                    sb.Remove(sb.Length - 1, 1);
-                    f1.Remove(f1.Length - 1, 1);
-                    f2.Remove(f2.Length - 1, 1);
+                    sourceFields.Append("@UpdateTimestamp AS ReplicateTimestamp");
+                    updateFields.Remove(updateFields.Length - 1, 1);
+                    insertFields.Remove(insertFields.Length - 1, 1);
+                    insertValues.Remove(insertValues.Length - 1, 1);
 
                     using (var cn = new System.Data.SqlClient.SqlConnection(System.Configuration.ConfigurationManager.ConnectionStrings["GTNExpertConnectionString"].ConnectionString))
                     {
@@ -201,7 +201,7 @@ namespace GTNExpertSyncService
                             throw new ArgumentException("Недопустимое имя таблицы: " + tableName);
                         var existCommand = new System.Data.SqlClient.SqlCommand(String.Format(@"SELECT TOP(1) Id FROM {0} WHERE Id = @Id AND ReplicateTimestamp = @UpdateTimestamp", tableName), cn);
 
-                        var com = new System.Data.SqlClient.SqlCommand(String.Format(Consts.GetRegionMergeInsertCommand(cn, tableName), tableName, f3.ToString(), sb.ToString(), f1.ToString(), f2.ToString(), tableName.Substring(7, tableName.Length - 8), 1, inspectorate_Id), cn);
+                        var com = new System.Data.SqlClient.SqlCommand(String.Format(Consts.GetRegionMergeInsertCommand(cn, tableName), tableName, sourceFields.ToString(), updateFields.ToString(), insertFields.ToString(), insertValues.ToString(), tableName.Substring(7, tableName.Length - 8), 1, inspectorate_Id), cn);
                         result.NumberRecords = dt.Rows.Count;
                         foreach (DataRow dr in dt.Select(String.Empty, "UpdateTimestamp"))
                         {
